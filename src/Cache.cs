@@ -388,7 +388,7 @@ namespace GaldaLin.TouchApp.Viewer
 		public static AssetsFile BundleAssets()
 		{
             AssetsFile bundled = null;
-            var context = Android.App.Application.Context;
+            var context = global::Android.App.Application.Context;
             // Matches any bundled asset whose name contains the text, but then always opens
             // exactly assets.xml.
             var legacyFileExists = context.Assets.List(string.Empty).Any(f => f.Contains("assets.xml"));
@@ -412,7 +412,7 @@ namespace GaldaLin.TouchApp.Viewer
 				{
                     // A private app directory that persists, unlike TempPath, which points at the
                     // system cache directory.
-                    _cachePath = Android.App.Application.Context.GetDir(CACHE_DIR_NAME, Android.Content.FileCreationMode.Private).AbsolutePath;
+                    _cachePath = global::Android.App.Application.Context.GetDir(CACHE_DIR_NAME, global::Android.Content.FileCreationMode.Private).AbsolutePath;
                 }
 				return _cachePath;
 			}
@@ -424,7 +424,7 @@ namespace GaldaLin.TouchApp.Viewer
 			get {
 				if (_tempPath == null)
 				{
-					_tempPath = Android.App.Application.Context.CacheDir.AbsolutePath;
+					_tempPath = global::Android.App.Application.Context.CacheDir.AbsolutePath;
 				}
 				return _tempPath;
 			}

@@ -8,6 +8,7 @@ using Android.Preferences;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
+using Activity = Android.App.Activity;
 
 using GaldaLin.TouchApp.Viewer.Android.Webservice;
 
@@ -274,6 +275,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                         builder.Path(path);
                         global::Android.Net.Uri uri = builder.Build();
                         info.SplashImageURL = uri.ToString();
+                        info.SplashImgName = path;
                     }
                 }
                 else
@@ -291,7 +293,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                         }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
 
                 // Prepose new url for fresh load in webview
-                HtmlPageAccessor.Instance.LastPushUrl = info.BaseURL;
+                HtmlPageAccessor.Instance.LastPushUrl = info.WebUrl;
                 lblStatus.Text = string.Empty;
 
                 return true;

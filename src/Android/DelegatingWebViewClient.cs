@@ -19,7 +19,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 	/// that allows members to register for certain events
 	/// instead of creating lots of child classes
 	/// </summary>
-	public class DelegatingWebViewClient : WebViewClient, GaldaLin.TouchApp.Viewer.Utils.IConnectivityListener
+	public class DelegatingWebViewClient : WebViewClient, IConnectivityListener
 	{
 
 		private const string TAG = "DelegatingWebClient";

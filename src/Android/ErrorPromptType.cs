@@ -1,4 +1,3 @@
-using GaldaLin.TouchApp.Viewer.Android.Layout;
 
 namespace GaldaLin.TouchApp.Viewer.Android
 {

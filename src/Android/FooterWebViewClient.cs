@@ -70,7 +70,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			//Normal web protocols get stuffed back into the normal view
 			if (url.StartsWith("http:") || url.StartsWith("https:"))
 			{
-				Analytics.SendEvent("Footer", "URL", null, null);
+				AppCore.Analytics.SendEvent("Footer", "URL", null, null);
 				// Web links are loaded in the main activity's view, not the footer view, and true
 				// stops the footer from navigating.
 				act.LoadUrl(url);
@@ -83,7 +83,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			Intent sendIntent;
 			if (url.StartsWith("tel:"))
 			{
-				Analytics.SendEvent("Footer", "Telephone", null, null);
+				AppCore.Analytics.SendEvent("Footer", "Telephone", null, null);
 				var uri = Uri.Parse(url);
 				sendIntent = new Intent(Intent.ActionView, uri);
 				try
@@ -97,7 +97,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			}
 			else if (url.StartsWith("mailto:"))
 			{
-				Analytics.SendEvent("Footer", "Email", null, null);
+				AppCore.Analytics.SendEvent("Footer", "Email", null, null);
 				sendIntent = new Intent(Intent.ActionSend);
 				// Only the address after the scheme goes in the recipient list; anything after it,
 				// such as a query, stays part of that address.
@@ -115,7 +115,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			//Note this will call web maps
 			else if (url.StartsWith("map:"))
 			{
-				Analytics.SendEvent("Footer", "Map", null, null);
+				AppCore.Analytics.SendEvent("Footer", "Map", null, null);
 				// The text after "map:" is appended unencoded to the place search path.
 				act.LoadUrl(@"https://www.google.com/maps/place/" + url.Substring(@"map:".Length));
 			}
@@ -126,17 +126,17 @@ namespace GaldaLin.TouchApp.Viewer.Android
 				switch (action.Action)
 				{
 					case FooterNativeUri.FooterNativeAction.Pushlog:
-						Analytics.SendEvent("Footer", "Messages", null, null);
+						AppCore.Analytics.SendEvent("Footer", "Messages", null, null);
 						var intent = new Intent(view.Context, typeof(PushLogListActivity));
 						// Activity is read again here; it can return null if the activity was
 						// collected after the check at the top.
-						Activity.StartActivity(intent);
+						Activity.StartActivityForResult(intent, 0);
 						break;
 					case FooterNativeUri.FooterNativeAction.Camera:
-						Analytics.SendEvent("Footer", "Camera", null, null);
+						AppCore.Analytics.SendEvent("Footer", "Camera", null, null);
 						// Without an email query value the camera action is refused and the URL is
 						// left to the WebView.
-						if (string.IsNullOrWhiteSpace(action.QueryValues.GetValue("email")))
+						if (string.IsNullOrWhiteSpace(action.QueryValues.GetValue("email", null)))
 						{
 							TraceLog.Warn(TAG, "Camera action has no email specified, ignoring");
 							return false;
@@ -146,7 +146,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 						Activity.StartActivity(ci);
 						break;
 					case FooterNativeUri.FooterNativeAction.Browse:
-						Analytics.SendEvent("Footer", "Ext URL", null, null);
+						AppCore.Analytics.SendEvent("Footer", "Ext URL", null, null);
 						if (string.IsNullOrWhiteSpace(action.Data))
 						{
 							TraceLog.Info(TAG, "Native Browse action given but data string is null/empty/whitespace");
@@ -176,7 +176,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 						}
 						break;
 					default:
-						Analytics.SendEvent("Footer", "Unknown Action", null, null);
+						AppCore.Analytics.SendEvent("Footer", "Unknown Action", null, null);
 						Toast.MakeText(Activity, string.Format("Unknown Native Action: {0}", action.Action), ToastLength.Long).Show();
 						TraceLog.Warn(TAG, "Ignoring unknown native command:{0}", (object)action.Action);
 						break;

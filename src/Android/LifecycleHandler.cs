@@ -1,8 +1,6 @@
 using Android.App;
 using Android.OS;
 using Android.Support.V7.App;
-using GaldaLin.TouchApp.Viewer.Android.Layout;
-using GaldaLin.TouchApp.Viewer.Messages;
 
 namespace GaldaLin.TouchApp.Viewer.Android
 {

@@ -874,7 +874,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
         /// </summary>
         protected void SetupWebview()
         {
-            var info = GaldaLin.TouchApp.AppCore.CurrentAppInfo;
+            var info = GaldaLin.TouchApp.Viewer.AppCore.CurrentAppInfo;
 
             htmlView.SetDownloadListener(this);
 
@@ -987,7 +987,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
         private void loadSplash()
         {
-            AppInfo ai = GaldaLin.TouchApp.AppCore.CurrentAppInfo;
+            AppInfo ai = GaldaLin.TouchApp.Viewer.AppCore.CurrentAppInfo;
             string splashImgName = ai.SplashImgName;
 
             var splashImg = FindViewById<ImageView>(Resource.Id.splashImage);
@@ -1003,7 +1003,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             else
             {
                 // build-app: pull the default image out of the assets folder
-                var ai_bundle = GaldaLin.TouchApp.AppCore.BundleAppInfo;
+                var ai_bundle = GaldaLin.TouchApp.Viewer.AppCore.BundleAppInfo;
                 string splashImgNameBundle = ai_bundle.SplashImgName;
                 bool use_bundle_splash = true;
 

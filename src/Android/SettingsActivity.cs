@@ -365,7 +365,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 					}
 				});
 
-				await Cache.Instance.UpdateAsync(needed, progress, cts.Token);
+				await Cache.Instance.ExecuteUpdates(needed, cts.Token, progress);
 			}
 			catch(Exception e)
 			{

@@ -9,6 +9,8 @@ namespace GaldaLin.TouchApp.Viewer.Utils
 	{
 		Stream OpenWrite (string filePath);
 		Stream OpenRead (string filePath);
+		Stream OpenOrCreateFile (string filePath);
+		string GetOSFilePath (string filePath);
 		bool FileExists (string filePath);
 		long FileLength (string filePath);
 		/// <summary>

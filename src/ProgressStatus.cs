@@ -1,0 +1,14 @@
+namespace GaldaLin.TouchApp.Viewer
+{
+	public class ProgressStatus
+	{
+		public ProgressStatus (int current, int total)
+		{
+			Current = current;
+			Total = total;
+		}
+
+		public int Current { get; private set; }
+		public int Total { get; private set; }
+	}
+}

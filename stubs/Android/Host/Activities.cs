@@ -11,7 +11,13 @@ namespace Android.Host
 {
     public static partial class Device
     {
+        // Lifecycle calls hold the lock, as Android runs them one at a time on its main thread.
         internal static void StartActivity(Context from, Intent intent, int requestCode)
+        {
+            lock (Sync) Start(from, intent, requestCode);
+        }
+
+        static void Start(Context from, Intent intent, int requestCode)
         {
             var caller = from as Activity;
             if (intent.Component == null)
@@ -40,6 +46,7 @@ namespace Android.Host
             }
             var below = Top;
             if (below != null) Pause(below);
+            Util.Log.Info("ActivityManager", "Start " + type.Name);
             var act = (Activity)Activator.CreateInstance(type);
             act.Intent = intent;
             if (caller != null && requestCode >= 0) { act.Caller = caller; act.RequestCode = requestCode; }
@@ -62,6 +69,11 @@ namespace Android.Host
         }
 
         internal static void Finish(Activity act)
+        {
+            lock (Sync) End(act);
+        }
+
+        static void End(Activity act)
         {
             if (act.IsFinishing && act.State != Life.Creating || act.State == Life.Destroyed) return;
             act.IsFinishing = true;

@@ -188,7 +188,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			// Clears the task so back navigation cannot return to this chooser or the previous
 			// tenant's screens.
-			intent.AddFlags(ActivityFlags.ClearTask);
+			intent.AddFlags(ActivityFlags.ClearTask | ActivityFlags.NewTask);
 			StartActivity(intent);
             Finish();
 		}

@@ -38,7 +38,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Assert.Contains("The sample app shows pages", Page.PageText);
 
             // A page of the test's own, answered once the progress bar was seen while it loads.
-            var listener = Listen(out var url);
+            var listener = TestApp.Listen(out var url);
             var load = Task.Run(() => Page.TapLink(url + "slow.html"));
             using (var client = listener.AcceptTcpClient())
             {
@@ -57,14 +57,6 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Page.TapLink("tel:123");
             Assert.Equal("tel:123", Device.OtherApps.Last().Data.ToString());
             Assert.Equal(app.Url + "site/about.html", Page.Url);
-        }
-
-        static TcpListener Listen(out string url)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            return listener;
         }
 
         [Fact]
@@ -102,7 +94,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Device.Launch();
             Page.TapLink(app.Url + "site/about.html");
 
-            Listen(out var dead).Stop();
+            TestApp.Listen(out var dead).Stop();
             Page.TapLink(dead);
             Assert.Equal(ViewStates.Invisible, Page.Visibility);
             Assert.Contains("could not be loaded", ErrorText);
@@ -174,7 +166,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
         // An https server on loopback whose certificate is self-signed, so no client trusts it.
         static TcpListener ServeTls(out string url)
         {
-            var listener = Listen(out url);
+            var listener = TestApp.Listen(out url);
             url = url.Replace("http:", "https:");
             var cert = new CertificateRequest("CN=127.0.0.1", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
                 .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));

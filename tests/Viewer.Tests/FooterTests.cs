@@ -29,14 +29,6 @@ namespace GaldaLin.TouchApp.Viewer.Tests
 
         static void SetFooter(TestApp app, string url) => TestApp.Edit(Path.Combine(app.Assets, "appinfo.xml"), app.Url + "site/footer.html", url);
 
-        // A loopback listener on a free port, and its url.
-        static (TcpListener, string) Listen()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return (listener, "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
-        }
-
         [Fact]
         public void WebLinkLoadsInTheMainView()
         {
@@ -131,7 +123,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             if (Isolated.Enter()) return;
             using var app = TestApp.Start();
             // The footer comes from a loopback listener that, once asked to, holds its answer: a tap lands mid-load.
-            var (listener, url) = Listen();
+            var listener = TestApp.Listen(out var url);
             SetFooter(app, url);
             TestApp.Edit(Path.Combine(app.Assets, "appinfo.xml"), "<CacheEnabledAndroid>true", "<CacheEnabledAndroid>false");
             bool hold = false;

@@ -64,8 +64,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
         TestApp(string appId, bool preview)
         {
             var root = Path.Combine(Path.GetTempPath(), "viewer-tests", Guid.NewGuid().ToString("N"));
-            int port = FreePort();
-            Url = "http://127.0.0.1:" + port + "/";
+            Listen(out Url).Stop();
             Data = Copy(Path.Combine(Repo, "stubs", "TouchServer", "sample"), Path.Combine(root, "server"));
             Assets = Copy(Path.Combine(AppContext.BaseDirectory, "Assets"), Path.Combine(root, "assets"));
             DeviceData = Path.Combine(root, "device");
@@ -128,13 +127,13 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             return to;
         }
 
-        static int FreePort()
+        /// <summary>A loopback listener on a free port, and its url.</summary>
+        public static TcpListener Listen(out string url)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            return listener;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
     /// <summary>
     /// Shown in place of the app's screens while the cloud service marks the app disabled.
     /// </summary>
-    [Activity(Icon = "@drawable/icon")]
+    [Activity(Icon = "@drawable/icon", LaunchMode = global::Android.Content.PM.LaunchMode.SingleTop)]
     public class DisabledAppActivity : Activity
     {
         private const string TAG = "DisabledApp";

@@ -99,9 +99,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			{
 				AppCore.Analytics.SendEvent("Footer", "Email", null, null);
 				sendIntent = new Intent(Intent.ActionSend);
-				// Only the address after the scheme goes in the recipient list; anything after it,
-				// such as a query, stays part of that address.
-				sendIntent.PutExtra(Intent.ExtraEmail, new string[] { url.Substring(@"mailto:".Length) });
+				// Only the address after the scheme goes in the recipient list; a query after it,
+				// such as a subject, is left out.
+				sendIntent.PutExtra(Intent.ExtraEmail, new string[] { url.Substring(@"mailto:".Length).Split('?')[0] });
 				sendIntent.SetType("message/rfc822");
 				try
 				{
@@ -134,12 +134,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 						break;
 					case FooterNativeUri.FooterNativeAction.Camera:
 						AppCore.Analytics.SendEvent("Footer", "Camera", null, null);
-						// Without an email query value the camera action is refused and the URL is
-						// left to the WebView.
+						// Without an email query value the camera action is refused and the footer
+						// stays on its page.
 						if (string.IsNullOrWhiteSpace(action.QueryValues.GetValue("email", null)))
 						{
 							TraceLog.Warn(TAG, "Camera action has no email specified, ignoring");
-							return false;
+							return true;
 						}
 						var ci = new Intent(view.Context, typeof(PhotoPreviewActivity));
 						ci.PutExtra("url", url);
@@ -150,7 +150,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 						if (string.IsNullOrWhiteSpace(action.Data))
 						{
 							TraceLog.Info(TAG, "Native Browse action given but data string is null/empty/whitespace");
-							return false;
+							return true;
 						}
 						if (GDHelper.HandleLink(view.Context, action.Data))
 						{

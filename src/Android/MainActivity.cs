@@ -104,6 +104,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             webProgress = FindViewById<ProgressBar>(Resource.Id.loadBar);
             settingsLayout = FindViewById<LinearLayout>(Resource.Id.settingsLayout);
             refreshPullDown = FindViewById<ImageView>(Resource.Id.refreshPullDown);
+            FindViewById<ImageView>(Resource.Id.refreshIcon).Click += RefreshIconPress;
 
             _pullLimit = this.Resources.DisplayMetrics.HeightPixels * 0.25f;
             _pullLimitThreshold = this.Resources.DisplayMetrics.HeightPixels * 0.04f;
@@ -336,8 +337,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
             {
                 if (htmlView.CanGoBack())
                 {
-                    htmlView.GoBack();
                     hadLoadError = false;
+                    htmlView.GoBack();
                 }
                 else
                     base.OnBackPressed();

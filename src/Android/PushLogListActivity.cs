@@ -135,9 +135,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 				lstView.RemoveAllViewsInLayout();
 				adapter.RefreshLogs(currentList);
-				// Paging restarts after the reload; later pages skip e.Page + startInc entries
-				// from the newest.
-				startInc = 1;
+				// Paging restarts after the reload; later pages skip the e.Page entries already
+				// shown, from the newest.
+				startInc = 0;
 
 				// A non-empty "url" from the details screen is handed back to MainActivity as this
 				// activity's result, closing the list.

@@ -366,6 +366,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 				});
 
 				await Cache.Instance.ExecuteUpdates(needed, cts.Token, progress);
+				// The main screen reloads its page and footer from the refreshed cache on resume.
+				PersistentLayer.Instance.Edit().PutBool("KEY_WEBVIEW_REFRESH", true).Commit();
 			}
 			catch(Exception e)
 			{

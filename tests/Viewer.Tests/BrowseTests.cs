@@ -60,7 +60,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
         }
 
         [Fact]
-        public void MenuAndPullDownReloadThePage()
+        public void MenuPullDownAndTheSettingsBarIconReloadThePage()
         {
             if (Isolated.Enter()) return;
             using var app = TestApp.Start();
@@ -76,6 +76,10 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Assert.DoesNotContain("Pulled", Page.PageText);
             Pull(600);
             Assert.Contains("Pulled", Page.PageText);
+
+            TestApp.Edit(home, "Pulled", "Icon reload");
+            Device.Top.FindViewById<View>(Resource.Id.refreshIcon).PerformClick();
+            Assert.Contains("Icon reload", Page.PageText);
         }
 
         // A finger from near the top of the page down by the given pixels, then lifted.
@@ -107,6 +111,13 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             ErrorButton(Resource.Id.btnHome).PerformClick();
             Assert.Equal(app.Url + "site/home.html", Page.Url);
             Assert.Null(ErrorButton(Resource.Id.btnHome));
+
+            // the back key does as the Back button
+            Page.TapLink(dead);
+            Device.Back();
+            Assert.Equal(app.Url + "site/home.html", Page.Url);
+            Assert.Equal(ViewStates.Visible, Page.Visibility);
+            Assert.Null(ErrorButton(Resource.Id.btnBack));
         }
 
         static string ErrorText => Device.Top.FindViewById<View>(Resource.Id.fragmentErrorContainer).FindViewById<TextView>(Resource.Id.errorMessage).Text;

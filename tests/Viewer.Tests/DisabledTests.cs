@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Android.Host;
@@ -33,11 +34,13 @@ namespace GaldaLin.TouchApp.Viewer.Tests
                 main = Device.Launch();
 
                 Device.SelectMenuItem(Resource.Id.menuSettings);
+                Assert.Single(Device.Activities.OfType<DisabledAppActivity>());
                 Assert.IsType<DisabledAppActivity>(Device.Top);
                 Device.Back();
                 Assert.Same(main, Device.Top);
 
                 main.FindViewById<FooterView>(Resource.Id.footerView).TapLink("native://pushlog");
+                Assert.Single(Device.Activities.OfType<DisabledAppActivity>());
                 Assert.IsType<DisabledAppActivity>(Device.Top);
                 Assert.DoesNotContain(Device.Activities, a => a is SettingsActivity || a is PushLogListActivity);
             }

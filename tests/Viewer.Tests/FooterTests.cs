@@ -50,7 +50,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             var (footer, _) = Launch();
 
             footer.TapLink("tel:+15550100");
-            footer.TapLink("mailto:info@example.com");
+            footer.TapLink("mailto:info@example.com?subject=Hello");
 
             Assert.Equal(2, Device.OtherApps.Count);
             Assert.Equal(Intent.ActionView, Device.OtherApps[0].Action);
@@ -107,9 +107,9 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             using var app = TestApp.Start();
             var (footer, _) = Launch();
 
-            // refused: the link is left to the footer view and nothing opens
+            // refused: the footer stays on its page and nothing opens
             footer.TapLink("native://camera");
-            Assert.Equal("native://camera", footer.Url);
+            Assert.Equal(app.Url + "site/footer.html", footer.Url);
             Assert.IsType<MainActivity>(Device.Top);
             Assert.Empty(Device.OtherApps);
 

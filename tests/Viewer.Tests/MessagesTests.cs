@@ -24,7 +24,7 @@ namespace GaldaLin.TouchApp.Viewer.Tests
         }
 
         [Fact]
-        public void ScrollingToTheEndLoadsMoreMessages()
+        public void ScrollingToTheEndLoadsMoreMessagesAlsoAfterComingBackFromOne()
         {
             if (Isolated.Enter()) return;
             using var app = TestApp.Start();
@@ -33,6 +33,12 @@ namespace GaldaLin.TouchApp.Viewer.Tests
 
             list.SetSelection(11);
 
+            Assert.Equal(new[] { 10, 9, 8, 7, 6, 5, 4, 3, 2, 1 }, Rows(list));
+
+            list.PerformItemClick(null, 0, 0);
+            Device.Back(); // the list reloads its first ten, then pages on
+            Assert.Equal(10, list.ChildCount);
+            list.SetSelection(11);
             Assert.Equal(new[] { 10, 9, 8, 7, 6, 5, 4, 3, 2, 1 }, Rows(list));
         }
 

@@ -63,6 +63,13 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Assert.Equal("Update App now?", Answer(DialogButton.Positive));
             Assert.True(Device.WaitFor(() => CacheTests.Stored(app, "site/home.html")?.Contains("Welcome back") == true
                 && CacheTests.Stored(app, "site/footer.html")?.Contains("New footer") == true));
+
+            // once the update has run, back on the main screen, the page and the footer are reloaded
+            Assert.True(Device.WaitFor(() => !Device.Dialogs.Last().IsShowing));
+            Device.Back();
+            var main = Assert.IsType<MainActivity>(Device.Top);
+            Assert.Contains("Welcome back", main.FindViewById<WebView>(Resource.Id.htmlView).PageText);
+            Assert.Contains("New footer", main.FindViewById<WebView>(Resource.Id.footerView).PageText);
         }
 
         [Fact]

@@ -27,9 +27,23 @@ namespace GaldaLin.TouchApp.Viewer
             get { return _buildInfo ?? (_buildInfo = LoadBuildInfo()); }
         }
 
+        /// <summary>
+        /// The bundled appinfo.xml; null when it can't be read, which MainActivity reports.
+        /// </summary>
         public AppInfo BundleAppInfo
         {
-            get { return _bundleAppInfo ?? (_bundleAppInfo = LoadBundleAppInfo()); }
+            get
+            {
+                try
+                {
+                    return _bundleAppInfo ?? (_bundleAppInfo = LoadBundleAppInfo());
+                }
+                catch (Exception ex)
+                {
+                    TraceLog.Unexpected("AppCore", ex, "Reading the bundled appinfo.xml");
+                    return null;
+                }
+            }
         }
 
         /// <summary>

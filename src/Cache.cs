@@ -148,6 +148,8 @@ namespace GaldaLin.TouchApp.Viewer
 			po.MaxDegreeOfParallelism = 100;
 			po.CancellationToken = cancellationToken;
 
+			// A cancelled loop still writes the index below before the cancellation is reported.
+			try {
 			Parallel.ForEach (requestList, po, request => {
 
 				try {
@@ -161,6 +163,7 @@ namespace GaldaLin.TouchApp.Viewer
 				if (progress != null && !cancellationToken.IsCancellationRequested)
 					progress.Report (new ProgressStatus (Interlocked.Increment (ref cur), total));
 			});
+			} catch (OperationCanceledException) { }
 
 			// The index is written even after errors so successful updates are kept on disk.
 			UpdateAssetsFile ();
@@ -332,7 +335,8 @@ namespace GaldaLin.TouchApp.Viewer
 		static Cache _Instance = null;
 
         /// <summary>
-        /// Created on first access without a lock; two threads at once may each build an instance.
+        /// Created on first access without a lock; two threads at once may each build an instance,
+        /// but only the first one stored is used.
         /// </summary>
         public static Cache Instance
 		{
@@ -350,7 +354,7 @@ namespace GaldaLin.TouchApp.Viewer
 
                         TraceLog.Info(TAG, "Offline Caching is disabled");
 
-                        return _Instance = new Cache(null, null, false);
+                        return Interlocked.CompareExchange(ref _Instance, new Cache(null, null, false), null) ?? _Instance;
                     }
 
 					AssetsFile assetsFile = null;
@@ -376,9 +380,9 @@ namespace GaldaLin.TouchApp.Viewer
 					}
 
 					if (assetsFile == null) {
-						 _Instance = new Cache (null, null, true);
+						 Interlocked.CompareExchange (ref _Instance, new Cache (null, null, true), null);
 					} else {
-						_Instance = new Cache (assetsFile, true);
+						Interlocked.CompareExchange (ref _Instance, new Cache (assetsFile, true), null);
 					}
 				}
 				return _Instance;
@@ -389,9 +393,8 @@ namespace GaldaLin.TouchApp.Viewer
 		{
             AssetsFile bundled = null;
             var context = global::Android.App.Application.Context;
-            // Matches any bundled asset whose name contains the text, but then always opens
-            // exactly assets.xml.
-            var legacyFileExists = context.Assets.List(string.Empty).Any(f => f.Contains("assets.xml"));
+            // Only a bundled asset named exactly assets.xml is opened.
+            var legacyFileExists = context.Assets.List(string.Empty).Any(f => f == "assets.xml");
 
             if (legacyFileExists) {
                 using (var s = context.Assets.Open("assets.xml")) {

@@ -114,9 +114,14 @@ namespace GaldaLin.TouchApp.Viewer
 
             // Initialize copies the stream into the temp file, so it must run before Close ends
             // the response and its stream.
-            Initialize(requestUri, httpResponse.StatusCode, responseStream, httpResponse.ResponseUri);
-
-            httpResponse.Close();
+            try
+            {
+                Initialize(requestUri, httpResponse.StatusCode, responseStream, httpResponse.ResponseUri);
+            }
+            finally
+            {
+                httpResponse.Close();
+            }
         }
 
         /// <summary>
@@ -268,6 +273,7 @@ namespace GaldaLin.TouchApp.Viewer
                 {
                     // If line above fails, another thread has entered data since we checked for the key's existence above
                     TraceLog.Warn(TAG, "Unable to add {0} cache entry, entry was changed/added on another thread", ResponseUri);
+                    AppCore.FileSys.DeleteFile(Path.Combine(Cache.CachePath, newRelPath));
 
                     return false;
                 }
@@ -366,6 +372,8 @@ namespace GaldaLin.TouchApp.Viewer
             if (!cache.ResponseFileMap.TryUpdate(ResponseUri, newData, oldData))
             {
                 TraceLog.Warn(TAG, "Unable to update {0} cache entry, entry was changed on another thread", ResponseUri);
+                if (newRelPath != null)
+                    AppCore.FileSys.DeleteFile(Path.Combine(Cache.CachePath, newRelPath));
 
                 return false;
             }

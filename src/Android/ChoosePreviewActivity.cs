@@ -323,20 +323,20 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
             try
             {
-                System.Net.HttpWebResponse response = await request.GetResponseAsync().ConfigureAwait(false) as System.Net.HttpWebResponse;
-                System.IO.Stream stream = response.GetResponseStream();
+                using System.Net.HttpWebResponse response = await request.GetResponseAsync().ConfigureAwait(false) as System.Net.HttpWebResponse;
+                using System.IO.Stream stream = response.GetResponseStream();
 
                 // Keeps the URL's extension on the local file; a URL with no extension gives a
                 // file with none.
                 string ext = System.IO.Path.GetExtension(splashUrl.AbsolutePath);
                 string localName = AppCore.GetUniqueFileName(AppCore.DataPath) + ext;
-                System.IO.Stream fileStream = AppCore.FileSys.OpenOrCreateFile(localName);
+                using System.IO.Stream fileStream = AppCore.FileSys.OpenOrCreateFile(localName);
 
                 // put the copy of the data behind us
                 await System.Threading.Tasks.Task.Factory.StartNew((state) =>
                     {
                         Tuple<System.IO.Stream, System.IO.Stream> args = state as Tuple<System.IO.Stream, System.IO.Stream>;
-                        args.Item1.CopyTo(args.Item2);
+                        args.Item1.CopyToAsync(args.Item2, 81920, cancelToken).GetAwaiter().GetResult();
                     }, new Tuple<System.IO.Stream, System.IO.Stream>(stream, fileStream), cancelToken).ConfigureAwait(false);
                 fileStream.Flush();
                 // The OS path is taken before the stream is closed, and it is what the caller

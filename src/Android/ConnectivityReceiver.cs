@@ -62,9 +62,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 				{
 					// Dead references are pruned on every read, keeping the list from growing.
 					mListeners.RemoveAll(t => !t.IsAlive);
-					// Lazily evaluated: enumerate it while holding the lock or copy it, as the
-					// callers here do.
-					return mListeners.Where(w=>w.IsAlive).Select(w => w.Target as IConnectivityListener);
+					// Copied under the lock; a target collected meanwhile is left out.
+					return mListeners.Select(w => w.Target as IConnectivityListener).Where(l => l != null).ToList();
 				}
 			}
 		}

@@ -81,6 +81,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		public virtual void OnConnectionNeeded(WebView view, string url)
 		{
 			string curUrl = url;
+			// The list is locked, as this runs on the thread that intercepts requests.
+			lock (mPagesLoading)
 			if (mPagesLoading.Count > 0)
 			{
 				curUrl = mPagesLoading[mPagesLoading.Count - 1];
@@ -109,7 +111,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			// Any finished page ends all tracked loads, so a redirect chain that added several
 			// URLs is cleared at once.
-			mPagesLoading.Clear();
+			lock (mPagesLoading) mPagesLoading.Clear();
 			if (PageFinished == null)
 			{
 				return;
@@ -119,7 +121,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 		public override void OnPageStarted(WebView view, string url, Bitmap favicon)
 		{
-			mPagesLoading.Add(url);
+			lock (mPagesLoading) mPagesLoading.Add(url);
 			if (PageStarted == null)
 			{
 				return;
@@ -135,11 +137,11 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// tracked.
 			if (view.Progress >= 100)
 			{
-				mPagesLoading.Clear();
+				lock (mPagesLoading) mPagesLoading.Clear();
 			}
 			else
 			{
-				mPagesLoading.Remove(failingUrl);
+				lock (mPagesLoading) mPagesLoading.Remove(failingUrl);
 			}
 			if (ReceivedError == null)
 			{

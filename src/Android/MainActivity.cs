@@ -209,6 +209,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
             // Report to analytics - if appropriate
             AppCore.Analytics.SendScreenView("Main");
 
+            // Without app info OnCreate stopped at the critical dialog, so nothing below is set up.
+            if (AppCore.CurrentAppInfo == null)
+                return;
+
             // Only app type 1 shows the offline banner at start.
             if (!mIsOnline && AppCore.CurrentAppInfo.AppType == 1)
                 showStatusbar(Resource.String.htmlStatusInterceptWifi);
@@ -252,6 +256,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
             htmlView.OnResume();
             htmlView.ResumeTimers();
 
+            if (AppCore.CurrentAppInfo == null)
+                return;
+
             // Check if we enabled page refresh on startup
             var persistence = PersistentLayer.Instance;
             // The flag is cleared before the reload so it runs once per request.
@@ -285,7 +292,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             base.OnStop();
 
             // Leaving fullscreen video when stopped returns the layout to normal on return.
-            if (chromeClient.IsCustomViewShowing)
+            if (chromeClient != null && chromeClient.IsCustomViewShowing)
                 chromeClient.OnHideCustomView();
 
         }
@@ -1196,11 +1203,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
             QueueHideSettings();
 
+            // State loss is allowed because a page can finish loading after state is saved.
             this.FragmentManager
                 .BeginTransaction()
                 .Remove(frag)
                 .SetTransition(FragmentTransit.FragmentClose)
-                .Commit();
+                .CommitAllowingStateLoss();
         }
 
         /// <summary>
@@ -1399,7 +1407,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                     ept = ErrorPromptFragment.NewInstance();
 
                     // To Immitate WebView loaderror
-                    SlideHtmlView(false);
+                    SlideHtmlView(true);
 
                     settingsLayout.Visibility = ViewStates.Visible;
                 }

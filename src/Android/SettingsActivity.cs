@@ -32,6 +32,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		Button _btnMessages;
 		SwitchCompat _tglBtnCache;
 		Toolbar _toolBar;
+		ProgressDialog _updateDialog;
 
 		protected override void OnCreate(Bundle bundle)
 		{
@@ -139,6 +140,11 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			_tglBtnCache = null;
 			_btnShareApp = null;
 			_btnMessages = null;
+
+			// A running cache update's dialog goes with the screen; the update's own Dismiss then
+			// finds it closed.
+			if (_updateDialog != null)
+				_updateDialog.Dismiss();
 
 			lock (_lock)
 			{
@@ -330,7 +336,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			var cts = new CancellationTokenSource();
 
-			var dialog = new ProgressDialog(this);
+			var dialog = _updateDialog = new ProgressDialog(this);
 			dialog.SetMessage("Updating Cache...");
 			dialog.SetCancelable(true);
 			dialog.SetProgressStyle(ProgressDialogStyle.Horizontal);

@@ -93,6 +93,8 @@ namespace Android.App
         readonly Activity activity;
         internal readonly List<Fragment> Added = new List<Fragment>();
         internal FragmentManager(Activity activity) { this.activity = activity; }
+        // The activity's state is saved once it stops, as from Android 9 on.
+        internal bool StateSaved => activity.State >= Activity.Life.Stopped;
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
         internal void Add(int containerId, Fragment f)
@@ -123,7 +125,7 @@ namespace Android.App
         public FragmentTransaction Add(int containerViewId, Fragment fragment) { ops.Add(() => fm.Add(containerViewId, fragment)); return this; }
         public FragmentTransaction Remove(Fragment fragment) { ops.Add(() => fm.Remove(fragment)); return this; }
         public FragmentTransaction SetTransition(FragmentTransit transit) => this;
-        public int Commit() { foreach (var op in ops) op(); ops.Clear(); return 0; }
-        public int CommitAllowingStateLoss() => Commit();
+        public int Commit() => fm.StateSaved ? throw new Java.Lang.IllegalStateException("Can not perform this action after onSaveInstanceState") : CommitAllowingStateLoss();
+        public int CommitAllowingStateLoss() { foreach (var op in ops) op(); ops.Clear(); return 0; }
     }
 }

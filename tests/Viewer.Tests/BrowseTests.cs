@@ -118,6 +118,15 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Assert.Equal(app.Url + "site/home.html", Page.Url);
             Assert.Equal(ViewStates.Visible, Page.Visibility);
             Assert.Null(ErrorButton(Resource.Id.btnBack));
+
+            // a retried load that ends once the main screen has stopped takes the error page away too
+            Page.TapLink(dead);
+            var main = (MainActivity)Device.Top;
+            Device.SelectMenuItem(Resource.Id.menuSettings);
+            main.LoadUrl(app.Url + "site/about.html");
+            Device.Back();
+            Assert.Equal(ViewStates.Visible, Page.Visibility);
+            Assert.Null(ErrorButton(Resource.Id.btnRetry));
         }
 
         static string ErrorText => Device.Top.FindViewById<View>(Resource.Id.fragmentErrorContainer).FindViewById<TextView>(Resource.Id.errorMessage).Text;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using Android.Host;
 using Android.Webkit;
 using Android.Widget;
@@ -19,6 +20,8 @@ namespace GaldaLin.TouchApp.Viewer.Tests
         {
             if (Isolated.Enter()) return;
             using var app = TestApp.Start();
+            // a bundled asset whose name only holds assets.xml is not the bundled index
+            File.WriteAllText(Path.Combine(app.Assets, "assets.xml.orig"), "");
             var page = LaunchAndStore(app).FindViewById<WebView>(Resource.Id.htmlView);
 
             Device.Network = false;
@@ -133,6 +136,23 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Run(new CacheRequest(home));
             Assert.False(map.ContainsKey(home));
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void ACancelledBatchStillSavesWhatItFinished()
+        {
+            if (Isolated.Enter()) return;
+            using var app = TestApp.Start();
+            using var slow = TestApp.Listen(out var slowUrl);
+            var home = new Uri(app.Url + "site/home.html");
+            var cancel = new CancellationTokenSource();
+            var run = Cache.Instance.ExecuteUpdates(new[] { new CacheRequest(home), new CacheRequest(new Uri(slowUrl + "page")) }, cancel.Token);
+            Assert.True(Device.WaitFor(() => Cache.Instance.ResponseFileMap.ContainsKey(home)));
+
+            cancel.Cancel();
+
+            Assert.Throws<AggregateException>(() => run.Wait());
+            Assert.True(OnDisk(app, "site/home.html"));
         }
 
         [Fact]

@@ -73,6 +73,25 @@ namespace GaldaLin.TouchApp.Viewer.Tests
         }
 
         [Fact]
+        public void LeavingWhileAnUpdateRunsClosesItsDialog()
+        {
+            if (Isolated.Enter()) return;
+            using var app = TestApp.Start();
+            var settings = OpenSettings(app);
+            using var slow = TestApp.Listen(out var slowUrl);
+            var waiting = new Uri(slowUrl + "page");
+            Cache.Instance.ResponseFileMap[waiting] = new FileData("page", waiting, new Dictionary<string, string>(), DateTimeOffset.UtcNow, false);
+
+            settings.FindViewById<Button>(Resource.Id.btnUpdateApp).PerformClick();
+            Answer(DialogButton.Positive);
+            var progress = Device.Dialogs.Last();
+            Assert.True(progress.IsShowing);
+            settings.Finish();
+
+            Assert.False(progress.IsShowing);
+        }
+
+        [Fact]
         public void ClearCacheEmptiesIt()
         {
             if (Isolated.Enter()) return;

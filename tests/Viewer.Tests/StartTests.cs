@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using Android.App;
 using Android.Gms.Analytics;
 using Android.Host;
 using Android.Views;
@@ -29,6 +31,20 @@ namespace GaldaLin.TouchApp.Viewer.Tests
             Assert.Equal(app.Url + "site/footer.html", footer.Url);
             Assert.Equal(ViewStates.Visible, footer.Visibility);
             Assert.True(Device.WaitFor(() => footer.Scripts.Contains("showCounter('12')")));
+        }
+
+        [Fact]
+        public void WithoutAppInfoTheMainScreenShowsTheCriticalDialogAndCloses()
+        {
+            if (Isolated.Enter()) return;
+            using var app = TestApp.Start();
+            File.Delete(Path.Combine(app.Assets, "appinfo.xml"));
+
+            var main = Assert.IsType<MainActivity>(Device.Launch());
+
+            Assert.Equal("Could not read appinfo.xml file.", Assert.IsAssignableFrom<AlertDialog>(Device.Dialogs.Single(d => d.IsShowing)).Message);
+            main.Finish();
+            Assert.Empty(Device.Activities);
         }
 
         [Fact]

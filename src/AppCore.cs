@@ -264,7 +264,7 @@ namespace GaldaLin.TouchApp.Viewer
                 {
                     // WebSettings.GetDefaultUserAgent was added in API 17; older devices must
                     // build a WebView to read the string.
-                    if ((int)global::Android.OS.Build.VERSION.SdkInt >= 17)
+                    if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
                     {   // now accessible in android 4.2, JB, API lvl 17
                         _defaultUserAgent = WebSettings.GetDefaultUserAgent(global::Android.App.Application.Context);
                     }

@@ -119,7 +119,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                 encoding = "utf-8";
             // The status and headers constructor exists from API 21; older levels only get type,
             // encoding and body.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 21)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 var headers = obj.Headers as IDictionary<string, string>;
                 if(headers == null)

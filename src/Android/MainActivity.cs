@@ -542,7 +542,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
                 // Below API 19 EvaluateJavascript does not exist, so a javascript: url is used
                 // instead.
-                if ((int)global::Android.OS.Build.VERSION.SdkInt < 19)
+                if (global::Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
                     footerView.LoadUrl(string.Format("javascript:showCounter('{0}')", logCount));
                 else
                     footerView.EvaluateJavascript(string.Format("showCounter('{0}')", logCount), null);
@@ -904,7 +904,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
             htmlView.Settings.DatabaseEnabled = true;
             // Below API 19 the WebView needs an explicit database path.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt < 19)
+            if (global::Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.Kitkat)
                 htmlView.Settings.DatabasePath = GetDir("webdb", FileCreationMode.Private).AbsolutePath;
 
             // Setup Chrome Client

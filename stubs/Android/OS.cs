@@ -25,7 +25,7 @@ namespace Android.OS
         public bool GetBoolean(string key, bool def = false) => Get(key, def);
     }
 
-    public enum BuildVersionCodes { Kitkat = 19, Lollipop = 21, P = 28 }
+    public enum BuildVersionCodes { JellyBeanMr1 = 17, Kitkat = 19, Lollipop = 21, P = 28 }
 
     public static partial class Build
     {

@@ -72,9 +72,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			if (intent == null)
 				return;
-			if(intent.Action!="android.net.conn.CONNECTIVITY_CHANGE")
+			if(intent.Action!=ConnectivityManager.ConnectivityAction)
 				return;
-			var cm = context.GetSystemService("connectivity") as ConnectivityManager;
+			var cm = context.GetSystemService(Context.ConnectivityService) as ConnectivityManager;
 			bool connectivity = false;
 			if (cm != null && cm.ActiveNetworkInfo != null)
 			{

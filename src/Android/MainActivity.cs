@@ -146,7 +146,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                 return;
             }
 
-            var activeNetworkInfo = ((ConnectivityManager)GetSystemService("connectivity")).ActiveNetworkInfo;
+            var activeNetworkInfo = ((ConnectivityManager)GetSystemService(Context.ConnectivityService)).ActiveNetworkInfo;
             if (activeNetworkInfo != null)
                 this.mIsOnline = activeNetworkInfo.IsConnectedOrConnecting;
             else
@@ -242,7 +242,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             if (connReceiver != null)
             {
                 bool isOnline = false;
-                var activeNetworkInfo = ((ConnectivityManager)GetSystemService("connectivity")).ActiveNetworkInfo;
+                var activeNetworkInfo = ((ConnectivityManager)GetSystemService(Context.ConnectivityService)).ActiveNetworkInfo;
 
                 if (activeNetworkInfo != null)
                     isOnline = activeNetworkInfo.IsConnectedOrConnecting;

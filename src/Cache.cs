@@ -447,7 +447,7 @@ namespace GaldaLin.TouchApp.Viewer
 			var filePath = System.IO.Path.Combine (CachePath, path);
 			if (AppCore.FileSys.FileExists (filePath))
             {
-                return AppCore.FileSys.OpenRead(filePath) as Stream;
+                return AppCore.FileSys.OpenRead(filePath);
 			}
 			return null;
 		}

@@ -352,7 +352,7 @@ namespace GaldaLin.TouchApp.Viewer
             Cache cache = Cache.Instance;
 
             IDictionary<String, String> combinedHeaders = this.Headers;
-            if ((int)StatusCode == 304)
+            if (StatusCode == HttpStatusCode.NotModified)
             {
                 // Not Modified. If any old headers not present in passed in headers, transfer over
                 combinedHeaders = oldData.Headers.ToDictionary(kvp => kvp.Key, kvp => kvp.Value, FileData.HEADER_COMPARER);

@@ -20,10 +20,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		/// separately.
 		/// </summary>
 		protected static readonly RefEqualityComparer<IConnectivityListener> s_refEquality = new RefEqualityComparer<IConnectivityListener>();
-		public ConnectivityReceiver() : this(true, (IConnectivityListener[])null)
+		public ConnectivityReceiver() : this(true, null)
 		{}
 
-		public ConnectivityReceiver(bool available) : this(available, (IConnectivityListener[])null)
+		public ConnectivityReceiver(bool available) : this(available, null)
 		{}
 
 		public ConnectivityReceiver(params IConnectivityListener[] listeners) : this(true, listeners)

@@ -172,13 +172,13 @@ namespace GaldaLin.TouchApp.Viewer.Android
 						catch (ActivityNotFoundException)
 						{
 							Toast.MakeText(view.Context, "No App found to handle link", ToastLength.Long).Show();
-							TraceLog.Warn(TAG, "No Activity found for {0}", (object)action.Data);
+							TraceLog.Warn(TAG, "No Activity found for {0}", action.Data);
 						}
 						break;
 					default:
 						AppCore.Analytics.SendEvent("Footer", "Unknown Action", null, null);
 						Toast.MakeText(Activity, string.Format("Unknown Native Action: {0}", action.Action), ToastLength.Long).Show();
-						TraceLog.Warn(TAG, "Ignoring unknown native command:{0}", (object)action.Action);
+						TraceLog.Warn(TAG, "Ignoring unknown native command:{0}", action.Action);
 						break;
 				}
 			}

@@ -127,7 +127,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			if (IsFinishing || HandleDisabled())
 				return;
 
-			if ((int)resultCode == (int)Result.Ok)
+			if (resultCode == Result.Ok)
 			{
 				// Reloads from the local store only, without a server refresh, and blocks on the
 				// result; only the first maxGet entries come back.

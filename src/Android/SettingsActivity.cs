@@ -490,7 +490,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 					// The switch to MB happens at 1000 KB, not 1024. For example, 2,097,152 bytes
 					// gives 2048 KB, shown as "2.00MB". 512,000 bytes gives 500 KB, shown as
 					// "500.00KB". 1010 KB shows as "0.99MB".
-					double sizeKB = (double)size / 1024.0;
+					double sizeKB = size / 1024.0;
 					if (sizeKB >= 1000)
 						resultString = String.Format("{0:F2}MB", sizeKB / 1024.0);
 					else

@@ -289,16 +289,13 @@ namespace GaldaLin.TouchApp.Viewer
         /// reloaded.
         /// </summary>
         public bool EnableCaching () {
-            bool e;
             lock (_lock) {
-                var wasEnabled = _enabled;
-                if (wasEnabled)
-                    return wasEnabled;
+                if (_enabled)
+                    return _enabled;
 
                 _enabled = true;
-                e = _enabled;
+                return _enabled;
             }
-            return e;
         }
 
 		public void ClearTemp()
@@ -324,8 +321,7 @@ namespace GaldaLin.TouchApp.Viewer
 			if (relPath == null)
 				throw new ArgumentNullException ("relPath");
 
-			var fullpath = System.IO.Path.Combine (CachePath, relPath);
-			return fullpath;
+			return System.IO.Path.Combine (CachePath, relPath);
 		}
 
 

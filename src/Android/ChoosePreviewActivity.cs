@@ -202,7 +202,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                 if (AppCore.CurrentAppInfo.IsMultiTenant)
                 {
                     AlertDialog.Builder dialog = new AlertDialog.Builder(this);
-                    AlertDialog alert = dialog.SetMessage("Full Multitenant support is not yet available, Contact Support").
+                    dialog.SetMessage("Full Multitenant support is not yet available, Contact Support").
                         SetTitle("Master App Only").
                         SetIcon(global::Android.Resource.Drawable.IcDialogAlert).
                         SetPositiveButton(global::Android.Resource.String.Ok, CloseApp).
@@ -241,16 +241,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
             info.AppID = appid;
             try
             {
-                Progress<Tuple<int, int>> p = new Progress<Tuple<int, int>>(t =>
-                    {
-                        if (progressBar == null)
-                        {
-                            return;
-                        }
-                        progressBar.Max = t.Item2;
-                        progressBar.Progress = t.Item1;
-                    });
-
                 info = await view.GetApplicationInfoBasedOnKeyAsync (email, appid);
                 // The disabled flag is copied from the fresh registration answer, so a later
                 // registration resets it.

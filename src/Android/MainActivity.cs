@@ -423,7 +423,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum]Permission[] grantResults)
         {
 
-            var grants = grantResults.Cast<Permission>();
             // Geolocation results are not acted on here; the WebView prompt fragment handles site
             // access.
             if (requestCode == PERMISSION_REQUESTCODE_GEO)
@@ -809,9 +808,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
         public void LoadHomePage()
         {
             // USER is connected and trying to reconnect -
-            string url = String.Empty;
-            
-            url = AppCore.CurrentAppInfo.WebUrl;
+            string url = AppCore.CurrentAppInfo.WebUrl;
             if (AppCore.IsMulti)
             {
                 Tenant td = AppCore.TenantDB.CurrentTenant;
@@ -1261,8 +1258,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
         {
             mUploadMessage = filePathCallback;
 
-            var accepts = fileChooserParams.GetAcceptTypes();
-
             Intent contentSelector = Intent.CreateChooser(fileChooserParams.CreateIntent(), "File Chooser");
             try
             {
@@ -1302,8 +1297,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             
             // The new window is handed back through the transport message; SendToTarget must
             // follow the assignment.
-            var intWebView = new global::Android.Webkit.WebView(this);
-            webViewTransport.WebView = intWebView;
+            webViewTransport.WebView = new global::Android.Webkit.WebView(this);
             resultMsg.SendToTarget();
             return true;
         }

@@ -165,8 +165,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 		async Task<List<PushLog.Logs>> LoadPublishLog(bool serverRefresh)
 		{
-			var appInfo = AppCore.CurrentAppInfo;
-
 			if (serverRefresh)
 			{
 				try

@@ -85,8 +85,7 @@ namespace GaldaLin.TouchApp.Viewer.Android.Adapters
             }
 
             // The icon is decoded from disk on every bind with no caching, on the UI thread.
-            Bitmap results = BitmapFactory.DecodeFile(ts.IconFileLoc);
-            return results;
+            return BitmapFactory.DecodeFile(ts.IconFileLoc);
         }
 
         private void AddTenants (IEnumerable<Tenant> tenants)

@@ -205,7 +205,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                     dialog.SetMessage("Full Multitenant support is not yet available, Contact Support").
                         SetTitle("Master App Only").
                         SetIcon(global::Android.Resource.Drawable.IcDialogAlert).
-                        SetPositiveButton(global::Android.Resource.String.Ok, CloseApp).
+                        SetPositiveButton(global::Android.Resource.String.Ok, WarningOkPressed).
                         SetCancelable(false).
                         Show();
                 }
@@ -216,7 +216,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             }
         }
 
-        void CloseApp (object s, DialogClickEventArgs e)
+        void WarningOkPressed (object s, DialogClickEventArgs e)
         {
             LaunchMainActivity();
         }
@@ -247,7 +247,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                 AppCore.Instance.IsDisabled = info.IsDisabled;
 
                 System.Threading.CancellationTokenSource cancel = new System.Threading.CancellationTokenSource();
-                System.Threading.Tasks.Task<string> splashTask = DownloadSpashImage(info.SplashImageURL, cancel.Token);
+                System.Threading.Tasks.Task<string> splashTask = DownloadSplashImage(info.SplashImageURL, cancel.Token);
                 // Waits at most 3000 ms for the splash image; after that the app info keeps the
                 // remote URL and the download is cancelled.
                 System.Threading.Tasks.Task finalTask = System.Threading.Tasks.Task.WhenAny(System.Threading.Tasks.Task.Delay(3000), splashTask);
@@ -256,7 +256,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                 if (splashTask.IsCompleted)
                 {
                     // An empty path means the download failed and was logged inside
-                    // DownloadSpashImage, so the remote URL is kept.
+                    // DownloadSplashImage, so the remote URL is kept.
                     string path = splashTask.Result;
                     if (!string.IsNullOrWhiteSpace(path))
                     {
@@ -297,7 +297,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             return false;
         }
 
-        async System.Threading.Tasks.Task<string> DownloadSpashImage(string splashUrlstr, System.Threading.CancellationToken cancelToken = default(System.Threading.CancellationToken))
+        async System.Threading.Tasks.Task<string> DownloadSplashImage(string splashUrlstr, System.Threading.CancellationToken cancelToken = default(System.Threading.CancellationToken))
         {
             string imgLocalPath = null;
 

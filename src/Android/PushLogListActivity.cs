@@ -79,7 +79,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			// The server refresh only runs while no list has been loaded yet.
 			if (currentList == null)
 			{
-				currentList = await LoadPublishLog(serverRefresh: true);
+				currentList = await LoadPushLog(serverRefresh: true);
 			}
 
 			// With no messages the adapter, scroll listener and click handler are never attached,
@@ -131,7 +131,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			{
 				// Reloads from the local store only, without a server refresh, and blocks on the
 				// result; only the first maxGet entries come back.
-				currentList = LoadPublishLog(serverRefresh: false).Result;
+				currentList = LoadPushLog(serverRefresh: false).Result;
 
 				lstView.RemoveAllViewsInLayout();
 				adapter.RefreshLogs(currentList);
@@ -156,14 +156,14 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			// The row id is used as the index into currentList, so ids must match list positions.
 			var position = (int)e.Id;
-			var imgModel = currentList[position];
+			var log = currentList[position];
 
 			var intent = new Intent(this, typeof(PushLogDetailsActivity));
-			intent.PutExtra("id", imgModel.Id);
+			intent.PutExtra("id", log.Id);
 			this.StartActivityForResult(intent, 0);
 		}
 
-		async Task<List<PushLog.Logs>> LoadPublishLog(bool serverRefresh)
+		async Task<List<PushLog.Logs>> LoadPushLog(bool serverRefresh)
 		{
 			if (serverRefresh)
 			{

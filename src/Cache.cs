@@ -453,7 +453,7 @@ namespace GaldaLin.TouchApp.Viewer
 		private const string          CACHE_DIR_NAME      = "cache";
 		private const string          TAG                 = "Cache";
 
-		private System.Collections.Concurrent.ConcurrentDictionary<System.Uri, GaldaLin.TouchApp.Viewer.SpecialResponse> _requestResponseMap;
-		private System.Collections.Concurrent.ConcurrentDictionary<System.Uri, GaldaLin.TouchApp.Viewer.IFileData> _responseFileMap;
+		private ConcurrentDictionary<Uri, SpecialResponse> _requestResponseMap;
+		private ConcurrentDictionary<Uri, IFileData> _responseFileMap;
 	}
 }

@@ -231,7 +231,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
         async System.Threading.Tasks.Task<bool> SetupPreviewer (string email, string appid)
         {
             // first clear the data as we are registering a new account
-            GaldaLin.TouchApp.Viewer.Cache.Instance.Clear ();
+            Cache.Instance.Clear ();
             string appInfoFile = System.IO.Path.Combine (AppCore.DataPath, "appinfo.xml");
             AppCore.FileSys.DeleteFile (appInfoFile);
 

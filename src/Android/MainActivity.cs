@@ -879,7 +879,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
         /// </summary>
         protected void SetupWebview()
         {
-            var info = GaldaLin.TouchApp.Viewer.AppCore.CurrentAppInfo;
+            var info = AppCore.CurrentAppInfo;
 
             htmlView.SetDownloadListener(this);
 
@@ -992,7 +992,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
         private void loadSplash()
         {
-            AppInfo ai = GaldaLin.TouchApp.Viewer.AppCore.CurrentAppInfo;
+            AppInfo ai = AppCore.CurrentAppInfo;
             string splashImgName = ai.SplashImgName;
 
             var splashImg = FindViewById<ImageView>(Resource.Id.splashImage);
@@ -1008,7 +1008,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             else
             {
                 // build-app: pull the default image out of the assets folder
-                var ai_bundle = GaldaLin.TouchApp.Viewer.AppCore.BundleAppInfo;
+                var ai_bundle = AppCore.BundleAppInfo;
                 string splashImgNameBundle = ai_bundle.SplashImgName;
                 bool use_bundle_splash = true;
 

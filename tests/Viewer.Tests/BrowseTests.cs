@@ -1,4 +1,4 @@
-// Job 2, browse: links, back, reload (menu and pull-down), progress, the error page, SSL errors, the offline banner.
+// Browse: links, back, reload (menu and pull-down), progress, the error page, SSL errors, the offline banner.
 using System;
 using System.IO;
 using System.Linq;

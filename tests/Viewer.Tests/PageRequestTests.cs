@@ -1,4 +1,4 @@
-// Job 11, page requests: file chooser, download, geolocation prompt, new window, full-screen video.
+// Page requests: file chooser, download, geolocation prompt, new window, full-screen video.
 using System.Linq;
 using Android.App;
 using Android.Content;
